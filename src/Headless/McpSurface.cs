@@ -1,0 +1,11 @@
+namespace PriroTec.ProfileSync.Headless;
+
+/// <summary>
+/// Bit flags: 0 means neither surface and 3 means both Mcp and Sandbox.
+/// </summary>
+[Flags]
+public enum McpSurface
+{
+    Mcp = 1,
+    Sandbox = 2,
+}
