@@ -8,3 +8,6 @@ public enum CatalogAuthMethod
     Pat,
     SessionId,
 }
+
+/// <summary>How the catalog is called: a PAT (Bearer) or a session id.</summary>
+public sealed record CatalogAuth(CatalogAuthMethod Method, string Token);

@@ -40,3 +40,41 @@ public sealed record AgentConfigSnapshot(
     IReadOnlyList<SnapshotInstructionShard> InstructionShards,
     IReadOnlyList<SnapshotSkill> Skills,
     IReadOnlyList<SnapshotProfile> Profiles);
+
+/// <summary>
+/// Katalog API okuma istemcisi: <c>GET {apiBase}/agent-config/snapshot</c>. PAT Bearer olarak,
+/// oturum kimligi X-Session-Id basligiyla gider.
+/// </summary>
+public sealed class CatalogTransport : IDisposable
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private readonly HttpClient http;
+
+    public CatalogTransport(string apiBase, CatalogAuth auth, HttpMessageHandler? handler = null)
+    {
+        http = handler is null ? new HttpClient() : new HttpClient(handler);
+        http.BaseAddress = new Uri(apiBase.Trim().TrimEnd('/') + "/");
+        if (auth.Method == CatalogAuthMethod.Pat)
+            http.DefaultRequestHeaders.Authorization = new("Bearer", auth.Token.Trim());
+        else
+            http.DefaultRequestHeaders.Add("X-Session-Id", auth.Token.Trim());
+    }
+
+    /// <summary>Non-success status or <c>succeeded:false</c> throws <see cref="CatalogApiException"/>.</summary>
+    public async Task<AgentConfigSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default)
+    {
+        using var response = await http.GetAsync("agent-config/snapshot", cancellationToken);
+        var text = await response.Content.ReadAsStringAsync(cancellationToken);
+        ServiceResponseEnvelope<AgentConfigSnapshot>? envelope = null;
+        try { envelope = JsonSerializer.Deserialize<ServiceResponseEnvelope<AgentConfigSnapshot>>(text, Json); }
+        catch (JsonException) when (!response.IsSuccessStatusCode) { }
+
+        var status = (int)response.StatusCode;
+        if (!response.IsSuccessStatusCode || envelope is not { Succeeded: true, Result: not null })
+            throw new CatalogApiException(status, envelope?.Code ?? "http.error",
+                $"HTTP {status} GET agent-config/snapshot :: {envelope?.Message ?? response.ReasonPhrase}");
+        return envelope.Result;
+    }
+
+    public void Dispose() => http.Dispose();
+}

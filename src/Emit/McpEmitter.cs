@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using PriroTec.ProfileSync.Models;
 
 namespace PriroTec.ProfileSync.Emit;
 
@@ -10,7 +9,7 @@ public static class McpEmitter
 {
     // Yalnizca MCP turundeki ve MCP dosya yolu tanimli editorler icin dosya yazilir.
     public static bool HasMcpFile(EditorConfig editor) =>
-        editor.Kind == EditorConfigKind.Mcp && !string.IsNullOrEmpty(editor.McpConfig);
+        editor.Kind == EditorKind.File && !string.IsNullOrEmpty(editor.McpConfig);
 
     // Yazilacak MCP dosyalarinin `targetDir` altindaki tam yollari.
     public static IEnumerable<string> McpFilePaths(IReadOnlyList<EditorConfig> editors, string targetDir) =>

@@ -1,4 +1,8 @@
+using PriroTec.ProfileSync.Capabilities;
+using PriroTec.ProfileSync.Catalog;
 using PriroTec.ProfileSync.Emit;
+using PriroTec.ProfileSync.Resolve;
+using Spectre.Console;
 
 namespace PriroTec.ProfileSync.Headless;
 
@@ -139,6 +143,23 @@ public static class PrepareArgs
         return list;
     }
 }
+
+/// <summary>Parsed <c>prepare</c> options (see <see cref="PrepareArgs.Parse"/>).</summary>
+public sealed record PrepareOptions(
+    string Role,
+    string? WorkType,
+    string? Scope,
+    string? Stack,
+    string? ModelTier,
+    string TargetDir,
+    IReadOnlyList<string> Editors,
+    bool NoMcp,
+    bool DryRun,
+    string? ApiBase,
+    string? Pat,
+    string? SessionId,
+    string? AgentPat,
+    bool Prune);
 
 public sealed record PrepareParseResult(PrepareOptions? Options, IReadOnlyList<string> Errors)
 {
@@ -302,5 +323,183 @@ internal static class McpUsage
         Console.WriteLine("Koordinator PAT'i (--coordinator-pat / env PROFILE_SYNC_COORDINATOR_PAT) ve PROFILE_SYNC_PAT okunmaz;");
         Console.WriteLine("  --actor-role, --api-base ve --coordinator-pat bu kipte bilinmeyen argumandir (exit 3).");
         Console.WriteLine("Ornek: profile-sync mcp conductor lane --url http://localhost:5100/mcp/lane/prirotec/backend");
+    }
+}
+
+/// <summary>
+/// <c>prepare</c> (katalog profilini hedefe render eder) ve <c>verify</c> (hedefi render state'e
+/// karsi denetler). Exit: 0 ok, 1 calisma hatasi / bulgu, 3 kullanim.
+/// </summary>
+public static class HeadlessMode
+{
+    public static int Prepare(string[] args) =>
+        Prepare(args, Directory.GetCurrentDirectory(), Environment.GetEnvironmentVariable, null, AnsiConsole.Console, Console.Error);
+
+    public static int Prepare(string[] args, string cwd, Func<string, string?> env, HttpMessageHandler? handler,
+        IAnsiConsole console, TextWriter stderr)
+    {
+        if (HasHelp(args)) { PrepareUsage(); return 0; }
+        var parsed = PrepareArgs.Parse(args, cwd);
+        if (!parsed.IsValid) return UsageError(parsed.Errors, stderr, PrepareUsage);
+        var opt = parsed.Options!;
+        var auth = HeadlessAuth.Resolve(opt, env);
+        if (!auth.IsValid) return UsageError([auth.Error!], stderr, PrepareUsage);
+
+        var targetDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(opt.TargetDir, cwd));
+        var selector = new ProfileSelector(opt.Role, opt.WorkType, opt.Scope, opt.Stack, opt.ModelTier);
+        var editors = Selected(opt.Editors);
+        var stats = new SyncStats();
+        var fileOutput = new FileOutputService(stats, opt.DryRun, console);
+        return Guard(stderr, () =>
+        {
+            RenderState.EnsureWritable(targetDir);
+            var snapshot = FetchSnapshot(auth, handler);
+            console.MarkupLine($"[cyan]prepare:[/] rol {opt.Role.EscapeMarkup()} -> {targetDir.EscapeMarkup()}");
+            Render(snapshot, selector, targetDir, editors, fileOutput, console, opt.Prune);
+            if (!opt.DryRun)
+                RenderState.WriteProfile(targetDir, selector, editors.Select(e => e.Name).ToList(),
+                    fileOutput.WrittenPaths.Select(p => new ManifestFile(Relative(targetDir, p.Key), p.Value))
+                        .OrderBy(f => f.Path, StringComparer.Ordinal).ToList(),
+                    fileOutput);
+            LegacyPrepareMcp.Apply(LegacyPrepareMcp.Read(opt.NoMcp, opt.AgentPat, env), editors, targetDir,
+                auth.ApiBase, LegacyPrepareMcp.ActorRoleFor(snapshot, opt.Role), fileOutput, console, stderr);
+            stats.Print(opt.DryRun);
+            return 0;
+        });
+    }
+
+    private static readonly string[] VerifyValueFlags = ["--target-dir", "--api-base", "--pat", "--session-id"];
+    private static readonly string[] VerifyBoolFlags = ["--remote"];
+
+    public static int Verify(string[] args) =>
+        Verify(args, Directory.GetCurrentDirectory(), Environment.GetEnvironmentVariable, null, Console.Out, Console.Error);
+
+    public static int Verify(string[] args, string cwd, Func<string, string?> env, HttpMessageHandler? handler,
+        TextWriter stdout, TextWriter stderr)
+    {
+        if (HasHelp(args)) { VerifyUsage(); return 0; }
+        var errors = new List<string>();
+        var (values, flags) = PrepareArgs.Tokenize(args, VerifyValueFlags, VerifyBoolFlags, errors);
+        if (errors.Count > 0) return UsageError(errors, stderr, VerifyUsage);
+        var remote = flags.Contains("--remote");
+        HeadlessAuthResult? auth = null;
+        if (remote)
+        {
+            auth = HeadlessAuth.Resolve(values.GetValueOrDefault("--api-base"), values.GetValueOrDefault("--pat"),
+                values.GetValueOrDefault("--session-id"), env);
+            if (!auth.IsValid) return UsageError([auth.Error!], stderr, VerifyUsage);
+        }
+
+        var targetDir = Path.TrimEndingDirectorySeparator(
+            Path.GetFullPath(PrepareArgs.Norm(values.GetValueOrDefault("--target-dir")) ?? cwd, cwd));
+        var manifest = RenderState.TryLoad(targetDir, out var error);
+        if (manifest is null)
+        {
+            stderr.WriteLine("HATA: " + (error ?? $"{RenderState.RelativePath} yok: once profile-sync prepare calistirin."));
+            return 1;
+        }
+
+        return Guard(stderr, () =>
+        {
+            IReadOnlyList<VerifyFinding> findings;
+            if (!remote)
+                findings = RenderStateVerifier.VerifyLocal(manifest, targetDir);
+            else if (manifest.Profile is null)
+            {
+                stderr.WriteLine("HATA: render state profil tasimiyor: once profile-sync prepare calistirin.");
+                return 1;
+            }
+            else
+            {
+                // The same render as prepare, in a dry run that writes and prints nothing.
+                var silent = AnsiConsole.Create(new AnsiConsoleSettings { Out = new AnsiConsoleOutput(TextWriter.Null) });
+                var dry = new FileOutputService(new SyncStats(), true, silent);
+                Render(FetchSnapshot(auth!, handler), manifest.Profile, targetDir, Selected(manifest.Editors), dry, silent, prune: false);
+                findings = RenderStateVerifier.VerifyRemote(manifest,
+                    dry.WrittenPaths.ToDictionary(p => Relative(targetDir, p.Key), p => new RenderedFile(p.Value)));
+            }
+
+            foreach (var finding in findings) stdout.WriteLine($"{finding.Kind} {finding.Path}");
+            stdout.WriteLine(findings.Count == 0 ? "verify: bulgu yok." : $"verify: {findings.Count} bulgu.");
+            return findings.Count == 0 ? 0 : 1;
+        });
+    }
+
+    private static void Render(AgentConfigSnapshot snapshot, ProfileSelector selector, string targetDir,
+        IReadOnlyList<EditorConfig> editors, FileOutputService fileOutput, IAnsiConsole console, bool prune)
+    {
+        var profile = ProfileResolver.Resolve(snapshot, selector);
+        var placeholders = PlaceholderContext.For(targetDir, snapshot, profile);
+        // Both renders finish before anything is written, so a bad token leaves the target untouched.
+        var mdcShards = ProfileRenderer.BuildMdcShards(profile, placeholders);
+        var monolithic = ProfileRenderer.BuildMonolithicVariants(profile, placeholders);
+        EmitOrchestrator.Run(editors, targetDir, profile.Role, mdcShards, monolithic, profile.Skills, fileOutput, console, prune);
+    }
+
+    private static AgentConfigSnapshot FetchSnapshot(HeadlessAuthResult auth, HttpMessageHandler? handler)
+    {
+        using var transport = new CatalogTransport(auth.ApiBase!, auth.Auth!, handler);
+        return transport.GetSnapshotAsync().GetAwaiter().GetResult();
+    }
+
+    /// <summary>Runs a job and maps its failures to exit 1 with one error line.</summary>
+    private static int Guard(TextWriter stderr, Func<int> job)
+    {
+        try
+        {
+            return job();
+        }
+        catch (CatalogApiException ex) { stderr.WriteLine($"HATA (catalog): code={ex.Code} status={ex.StatusCode} :: {ex.Message}"); }
+        catch (HttpRequestException ex) { stderr.WriteLine("HATA (ag): " + ex.Message); }
+        catch (ProfileResolveException ex) { stderr.WriteLine($"HATA (profil): {ex.Code} :: {ex.Message}"); }
+        catch (ProfileRenderException ex) { stderr.WriteLine($"HATA (render): {ex.Code} :: {ex.Message}"); }
+        catch (McpConfigException ex) { stderr.WriteLine("HATA (mcp config): " + ex.Message); }
+        catch (InvalidDataException ex) { stderr.WriteLine("HATA (render-state): " + ex.Message); }
+        return 1;
+    }
+
+    private static List<EditorConfig> Selected(IReadOnlyList<string> names) =>
+        EditorConfig.Defaults().Where(e => names.Contains(e.Name, StringComparer.OrdinalIgnoreCase)).ToList();
+
+    private static string Relative(string root, string path) =>
+        Path.GetRelativePath(root, path).Replace(Path.DirectorySeparatorChar, '/');
+
+    private static bool HasHelp(string[] args) =>
+        args.Contains("--help", StringComparer.OrdinalIgnoreCase) || args.Contains("-h", StringComparer.OrdinalIgnoreCase);
+
+    private static int UsageError(IReadOnlyList<string> errors, TextWriter stderr, Action usage)
+    {
+        foreach (var error in errors) stderr.WriteLine("HATA (kullanim): " + error);
+        usage();
+        return 3;
+    }
+
+    private static void PrepareUsage()
+    {
+        Console.WriteLine("profile-sync prepare — katalog profilini hedef klasore render eder.");
+        Console.WriteLine();
+        Console.WriteLine("  --role <slug>          ZORUNLU");
+        Console.WriteLine("  --work-type, --scope, --stack <deger>   profil secicisi (en spesifik profil kazanir)");
+        Console.WriteLine("  --model-tier <tier>    frontier (default) | local (yoksa frontier'e duser)");
+        Console.WriteLine("  --editors <csv>        claude-code (default), cursor, trae, claude-desktop, local-compose");
+        Console.WriteLine("  --target-dir <path>    opsiyonel (yoksa CWD)");
+        Console.WriteLine("  --api-base <url>       veya env PROFILE_SYNC_API_BASE");
+        Console.WriteLine("  --pat | --session-id   veya env PROFILE_SYNC_PAT / PROFILE_SYNC_SESSION (pat > session)");
+        Console.WriteLine("  --dry-run              dosya yazma; --no-prune: stale dosyalari yalniz listele");
+        Console.WriteLine("  --agent-pat, --no-mcp  ESKI (deprecated): yerine profile-sync mcp api");
+        Console.WriteLine();
+        Console.WriteLine("Exit: 0 ok · 1 catalog/ag/profil/render hatasi · 3 kullanim hatasi.");
+    }
+
+    private static void VerifyUsage()
+    {
+        Console.WriteLine("profile-sync verify — hedefi render state'e (" + RenderState.RelativePath + ") karsi denetler.");
+        Console.WriteLine();
+        Console.WriteLine("  --target-dir <path>    opsiyonel (yoksa CWD)");
+        Console.WriteLine("  --remote               katalogdaki guncel render ile kiyasla (content-stale);");
+        Console.WriteLine("                         --api-base, --pat | --session-id (veya env) prepare'deki gibi");
+        Console.WriteLine();
+        Console.WriteLine("Yerel bulgular: missing, modified, orphan, unmanaged-editor-dir.");
+        Console.WriteLine("Exit: 0 bulgu yok · 1 bulgu var / hata · 3 kullanim hatasi.");
     }
 }

@@ -217,19 +217,6 @@ public static class McpArgs
     }
 }
 
-/// <summary>Agent MCP hedefinin seçenekleri.</summary>
-/// <param name="SandboxBaseUrl">Sandbox yüzeyinin imaj kökü; sandbox yüzeyi yoksa ya da --conductor-sandbox verildiyse null.</param>
-/// <param name="ConductorSandbox">--conductor-sandbox verildi mi.</param>
-public sealed record McpApiOptions(
-    string ApiBase,
-    string AgentPat,
-    IReadOnlyList<string> Editors,
-    string TargetDir,
-    bool DryRun,
-    McpSurface Surface,
-    string? SandboxBaseUrl,
-    bool ConductorSandbox);
-
 /// <summary>Koordinatörün 'conductor' girişinin seçenekleri.</summary>
 /// <param name="CoordinatorPat">Koordinatör PAT'i (--coordinator-pat / env PROFILE_SYNC_COORDINATOR_PAT); yoksa null ve ActorRole zorunlu.</param>
 public sealed record McpCoordinatorOptions(

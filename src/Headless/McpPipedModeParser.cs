@@ -3,27 +3,6 @@ using System.Collections.Generic;
 namespace PriroTec.ProfileSync.Headless;
 
 /// <summary>
-/// Parsed, validated coordinator-mode MCP options.
-/// </summary>
-public sealed record McpCoordinatorOptions(
-    string Url,
-    string ActorRole,
-    IReadOnlyList<string> Editors,
-    string TargetDir,
-    bool DryRun,
-    string? CoordinatorPat = null);
-
-/// <summary>
-/// Parsed, validated lane-mode MCP options.
-/// </summary>
-public sealed record McpLaneOptions(
-    string Url,
-    IReadOnlyList<string> Editors,
-    string TargetDir,
-    bool DryRun,
-    string? LanePat = null);
-
-/// <summary>
 /// Result of parsing one headless mode. Success is exactly "no errors"
 /// AND Options non-null.
 /// </summary>

@@ -6,6 +6,7 @@ namespace PriroTec.ProfileSync.Headless;
 [Flags]
 public enum McpSurface
 {
+    None = 0,
     Mcp = 1,
     Sandbox = 2,
 }

@@ -1,7 +1,7 @@
 using System.Text.Json.Nodes;
 using PriroTec.ProfileSync.Emit;
-using PriroTec.ProfileSync.Emit.DockerCli;
-using PriroTec.ProfileSync.Emit.GitIgnoreGuard;
+using static PriroTec.ProfileSync.Emit.DockerCli;
+using static PriroTec.ProfileSync.Emit.GitIgnoreGuard;
 using Spectre.Console;
 
 namespace PriroTec.ProfileSync.Headless;

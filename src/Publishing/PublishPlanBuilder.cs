@@ -68,7 +68,7 @@ internal sealed class PublishPlanBuilder(AgentConfigSource source, PublishOption
                 List<string> notes = [];
                 // Each skill collects its own notes list, so warnings stay tied to the variant
                 // that raised them.
-                JsonObject def = source.ReadSkill(v, notes.Add);
+                SkillPayload def = source.ReadSkill(v, notes.Add);
                 skills.Add(new SkillPlan(v, def, notes));
             }
         }

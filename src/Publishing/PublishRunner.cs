@@ -409,7 +409,7 @@ public sealed class PublishRunner(
         }
         catch (PriroTec.ProfileSync.Catalog.CatalogApiException e) when (e.StatusCode is 401 or 403)
         {
-            throw new PublishScopeException(writes, e);
+            throw new PublishScopeException("yazma yetkisi yok", e.Message, e.StatusCode, writes);
         }
     }
 }
