@@ -162,6 +162,8 @@ class Store:
 
 def make_handler(store, write_pat, read_pat, session_id):
     class Handler(BaseHTTPRequestHandler):
+        protocol_version = 'HTTP/1.1'
+
         def answer(self, status, payload):
             data = json.dumps(payload).encode()
             self.send_response(status)
