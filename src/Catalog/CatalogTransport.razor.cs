@@ -67,7 +67,7 @@ public sealed class CatalogTransport : IDisposable
         var text = await response.Content.ReadAsStringAsync(cancellationToken);
         ServiceResponseEnvelope<AgentConfigSnapshot>? envelope = null;
         try { envelope = JsonSerializer.Deserialize<ServiceResponseEnvelope<AgentConfigSnapshot>>(text, Json); }
-        catch (JsonException) when (!response.IsSuccessStatusCode) { }
+        catch (JsonException) { }
 
         var status = (int)response.StatusCode;
         if (!response.IsSuccessStatusCode || envelope is not { Succeeded: true, Result: not null })
