@@ -338,7 +338,7 @@ public static class HeadlessMode
     public static int Prepare(string[] args, string cwd, Func<string, string?> env, HttpMessageHandler? handler,
         IAnsiConsole console, TextWriter stderr)
     {
-        if (HasHelp(args)) { PrepareUsage(); return 0; }
+        if (McpCommand.HasHelp(args)) { PrepareUsage(); return 0; }
         var parsed = PrepareArgs.Parse(args, cwd);
         if (!parsed.IsValid) return UsageError(parsed.Errors, stderr, PrepareUsage);
         var opt = parsed.Options!;
@@ -347,7 +347,7 @@ public static class HeadlessMode
 
         var targetDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(opt.TargetDir, cwd));
         var selector = new ProfileSelector(opt.Role, opt.WorkType, opt.Scope, opt.Stack, opt.ModelTier);
-        var editors = Selected(opt.Editors);
+        var editors = McpCommand.Selected(opt.Editors);
         var stats = new SyncStats();
         var fileOutput = new FileOutputService(stats, opt.DryRun, console);
         return Guard(stderr, () =>
@@ -377,7 +377,7 @@ public static class HeadlessMode
     public static int Verify(string[] args, string cwd, Func<string, string?> env, HttpMessageHandler? handler,
         TextWriter stdout, TextWriter stderr)
     {
-        if (HasHelp(args)) { VerifyUsage(); return 0; }
+        if (McpCommand.HasHelp(args)) { VerifyUsage(); return 0; }
         var errors = new List<string>();
         var (values, flags) = PrepareArgs.Tokenize(args, VerifyValueFlags, VerifyBoolFlags, errors);
         if (errors.Count > 0) return UsageError(errors, stderr, VerifyUsage);
@@ -414,7 +414,7 @@ public static class HeadlessMode
                 // The same render as prepare, in a dry run that writes and prints nothing.
                 var silent = AnsiConsole.Create(new AnsiConsoleSettings { Out = new AnsiConsoleOutput(TextWriter.Null) });
                 var dry = new FileOutputService(new SyncStats(), true, silent);
-                Render(FetchSnapshot(auth!, handler), manifest.Profile, targetDir, Selected(manifest.Editors), dry, silent, prune: false);
+                Render(FetchSnapshot(auth!, handler), manifest.Profile, targetDir, McpCommand.Selected(manifest.Editors), dry, silent, prune: false);
                 findings = RenderStateVerifier.VerifyRemote(manifest,
                     dry.WrittenPaths.ToDictionary(p => Relative(targetDir, p.Key), p => new RenderedFile(p.Value)));
             }
@@ -458,14 +458,8 @@ public static class HeadlessMode
         return 1;
     }
 
-    private static List<EditorConfig> Selected(IReadOnlyList<string> names) =>
-        EditorConfig.Defaults().Where(e => names.Contains(e.Name, StringComparer.OrdinalIgnoreCase)).ToList();
-
     private static string Relative(string root, string path) =>
         Path.GetRelativePath(root, path).Replace(Path.DirectorySeparatorChar, '/');
-
-    private static bool HasHelp(string[] args) =>
-        args.Contains("--help", StringComparer.OrdinalIgnoreCase) || args.Contains("-h", StringComparer.OrdinalIgnoreCase);
 
     private static int UsageError(IReadOnlyList<string> errors, TextWriter stderr, Action usage)
     {

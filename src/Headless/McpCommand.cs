@@ -65,7 +65,7 @@ public static class McpCommand
 	/// <summary>
 	/// Both flags are compared without regard to case, so "--HELP" and "-H" also count.
 	/// </summary>
-	private static bool HasHelp(string[] args) =>
+	internal static bool HasHelp(string[] args) =>
 		args.Contains("--help", StringComparer.OrdinalIgnoreCase)
 		|| args.Contains("-h", StringComparer.OrdinalIgnoreCase);
 
@@ -365,7 +365,7 @@ public static class McpCommand
 	/// Editor names match case-insensitively against the defaults; unknown names are dropped
 	/// without error, and an empty list selects no editor.
 	/// </summary>
-	private static List<EditorConfig> Selected(IReadOnlyList<string> names) =>
+	internal static List<EditorConfig> Selected(IReadOnlyList<string> names) =>
 		EditorConfig.Defaults()
 			.Where(e => names.Contains(e.Name, StringComparer.OrdinalIgnoreCase))
 			.ToList();
