@@ -19,6 +19,6 @@ public sealed record EditorConfig(
         new("cursor", EditorKind.File, InstructionEmitMode.Mdc, RulesDir: ".cursor/rules", McpConfig: ".cursor/mcp.json"),
         new("trae", EditorKind.File, InstructionFile: ".trae/rules/project_rules.md", McpConfig: ".trae/mcp.json"),
         new("claude-desktop", EditorKind.ClaudeDesktop, RulesDir: EmitOrchestrator.DesktopDirName),
-        new("local-compose", EditorKind.LocalCompose, RulesDir: LocalComposeEmitter.DirName),
+        new("local-compose", EditorKind.LocalCompose, SkillsDir: LocalComposeEmitter.DirName + "/skills"),
     ];
 }

@@ -85,7 +85,8 @@ public static class RuntimeKitWriter
                 Files: kitFiles.Select(f => new ManifestFile(
                     ".agent-runtime/" + f,
                     FileOutputService.HashBytes(File.ReadAllBytes(Path.Combine(staging, f))),
-                    CanTouchExecBit: true)).ToList());
+                    CanTouchExecBit: true,
+                    IsBinary: true)).ToList());
 
             // Old kit files with no match in the new kit are compared ignoring case, so a file
             // that only changes case is not reported as removed on a case-insensitive file system.

@@ -18,6 +18,12 @@ public class PrepareTests
     {
         using var target = new TempDir();
         var catalog = new SnapshotCatalog();
+        // The local variant listed first with its own description: skillMap still takes the shared one.
+        var skills = catalog.Snapshot["skills"]!.AsArray();
+        var local = skills[1]!;
+        skills.RemoveAt(1);
+        local["description"] = "Yerel";
+        skills.Insert(0, local);
 
         Assert.Equal(0, Prepare(target, catalog, "--role", "dev", "--editors", "claude-code,cursor,trae"));
 

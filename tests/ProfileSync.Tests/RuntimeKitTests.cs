@@ -52,17 +52,27 @@ public class RuntimeKitTests
         var (image, docker) = ImageWith("run-job.sh", "old.sh");
         using (image)
         {
+            File.WriteAllBytes(image.File("agent-runtime/consumer/tool.bin"), [0xff, 0xfe, 0x00, 0x01]);
+            File.WriteAllBytes(image.File("agent-runtime/consumer/bom.txt"), [0xef, 0xbb, 0xbf, (byte)'a']);
             Assert.Equal(0, RuntimeKitCommand.Execute(new RuntimeKitOptions(target.Path, Image, false), new TestConsole().Console, docker.Run));
             Assert.True(File.GetUnixFileMode(target.File(".agent-runtime/run-job.sh")).HasFlag(UnixFileMode.UserExecute));
             var kit = RenderState.TryLoad(target.Path, out _)!.RuntimeKit!;
-            Assert.Equal(("sha256:id1", 2), (kit.ImageId, kit.Files.Count));
+            Assert.Equal(("sha256:id1", 4), (kit.ImageId, kit.Files.Count));
+
+            // Kit files are hashed as bytes: a fresh kit verifies clean, a changed byte is found.
+            int Verify(StringWriter stdout) => HeadlessMode.Verify(["--target-dir", target.Path], target.Path, _ => null, null, stdout, new StringWriter());
+            Assert.Equal(0, Verify(new StringWriter()));
+            File.WriteAllBytes(target.File(".agent-runtime/tool.bin"), [0xff, 0xfe, 0x00, 0x02]);
+            var findings = new StringWriter();
+            Assert.Equal(1, Verify(findings));
+            Assert.Equal("modified .agent-runtime/tool.bin\nverify: 1 bulgu.\n", findings.ToString());
 
             File.Delete(image.File("agent-runtime/consumer/old.sh"));
             var console = new TestConsole();
             Assert.Equal(0, RuntimeKitCommand.Execute(new RuntimeKitOptions(target.Path, Image, false), console.Console, docker.Run));
             Assert.False(File.Exists(target.File(".agent-runtime/old.sh")));
             Assert.Contains("STALE kaldirildi .agent-runtime/old.sh", console.Output);
-            Assert.Single(RenderState.TryLoad(target.Path, out _)!.RuntimeKit!.Files);
+            Assert.Equal(3, RenderState.TryLoad(target.Path, out _)!.RuntimeKit!.Files.Count);
         }
     }
 

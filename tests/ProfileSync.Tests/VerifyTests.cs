@@ -5,7 +5,7 @@ namespace PriroTec.ProfileSync.Tests;
 public class VerifyTests
 {
     private static void Prepare(TempDir target, SnapshotCatalog catalog) =>
-        Assert.Equal(0, HeadlessMode.Prepare(["--role", "dev", "--editors", "claude-code,cursor", "--target-dir", target.Path,
+        Assert.Equal(0, HeadlessMode.Prepare(["--role", "dev", "--editors", "claude-code,cursor,local-compose", "--target-dir", target.Path,
             "--api-base", "http://catalog", "--pat", "P"], target.Path, _ => null, catalog, new TestConsole().Console, new StringWriter()));
 
     private static (int Code, string Output) Verify(TempDir target, SnapshotCatalog catalog, params string[] args)
@@ -23,17 +23,19 @@ public class VerifyTests
         Assert.Equal(1, Verify(target, catalog).Code);
 
         Prepare(target, catalog);
+        target.Write(".local-compose/compose.yaml", "services: {}\n");
         Assert.Equal(0, Verify(target, catalog).Code);
 
         File.Delete(target.File(".cursor/rules/style.mdc"));
         File.AppendAllText(target.File("CLAUDE.md"), "edit");
         target.Write(".claude/skills/mine.md", "x");
+        target.Write(".local-compose/skills/mine.md", "x");
         target.Write(".claude-desktop/old.md", "x");
         var (code, output) = Verify(target, catalog);
 
         Assert.Equal(1, code);
         Assert.Equal(["missing .cursor/rules/style.mdc", "modified CLAUDE.md", "orphan .claude/skills/mine.md",
-            "unmanaged-editor-dir .claude-desktop", "verify: 4 bulgu."], output.Trim().Split('\n'));
+            "orphan .local-compose/skills/mine.md", "unmanaged-editor-dir .claude-desktop", "verify: 5 bulgu."], output.Trim().Split('\n'));
     }
 
     [Fact]
