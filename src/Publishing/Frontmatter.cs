@@ -51,7 +51,7 @@ public static class Frontmatter
     {
         // key is inserted into the pattern unescaped and matches only at column zero, so indented
         // keys under another key are not found.
-        Match m = Regex.Match(frontmatter, "^" + key + @":\s*(.*)$", RegexOptions.Multiline | RegexOptions.CultureInvariant);
+        Match m = Regex.Match(frontmatter, "^" + key + @":[ \t]*(.*)$", RegexOptions.Multiline | RegexOptions.CultureInvariant);
         if (!m.Success) return null;
         string value = m.Groups[1].Value.Trim();
         // Single quotes undo doubled '' and double quotes undo \"; other escapes stay as written.

@@ -87,6 +87,7 @@ public class PublishTests
     [Theory]
     [InlineData("instructions/core/shared/basics.md", null, "audience drift")]
     [InlineData("skills/testing/shared/SKILL.md", "---\nname: testing\n\nbody\n", "kapanis")]
+    [InlineData("skills/testing/shared/SKILL.md", "---\nname: testing\ndescription:\ntags:\n  - qa\n---\n\nbody\n", "'description' eksik")]
     [InlineData("manifest/profiles.json", """{"profileTree":[{"role":"dev","skills":["nosuch"]}]}""", "cozunmedi")]
     public async Task BrokenSourceStopsBeforeAnyWrite(string file, string? content, string reason)
     {
