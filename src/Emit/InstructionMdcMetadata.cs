@@ -68,7 +68,8 @@ public readonly record struct InstructionMdcMetadata(
                 break;
             }
 
-            var inner = trimmed[4..^3].Trim();
+            // "<!-->" and "<!--->" overlap their markers: an empty comment.
+            var inner = trimmed.Length >= 7 ? trimmed[4..^3].Trim() : string.Empty;
             // Comments without a leading @ are consumed as part of the block but carry no
             // metadata.
             if (!inner.StartsWith('@'))

@@ -33,13 +33,13 @@ public static class ProfileRenderer
                     ? shard.Body
                     : Placeholders.Resolve(shard.Body, placeholders, baseName);
 
-                // Only the body is kept; frontmatter comes from the shard's own Tier and
-                // Description, with an unknown tier becoming TopicBased and globs always empty.
-                var (_, bodyOnly) = InstructionMdcMetadata.ParseDocument(raw, fallback);
+                // Frontmatter comes from the shard's own Tier and Description, with an unknown tier
+                // becoming TopicBased; globs come from the body's metadata block.
+                var (parsed, bodyOnly) = InstructionMdcMetadata.ParseDocument(raw, fallback);
                 var fromShard = new InstructionMdcMetadata(
                     InstructionMdcMetadata.ParseTier(shard.Tier) ?? InstructionTier.TopicBased,
                     InstructionMdcMetadata.TrimDescription(shard.Description ?? string.Empty),
-                    string.Empty);
+                    parsed.GlobsCsv);
                 var resolved = fromShard;
 
                 files[baseName + ".mdc"] = MdcFrontmatterBuilder.Wrap(resolved, bodyOnly);

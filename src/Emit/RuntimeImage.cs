@@ -90,8 +90,9 @@ public static class RuntimeImageAcquirer
 
     public static string Repository(string image)
     {
+        // A digest is cut off first; a tag beside it ("app:1.2@sha256:...") goes too.
         var at = image.IndexOf('@');
-        if (at >= 0) return image[..at];
+        if (at >= 0) image = image[..at];
         // A colon counts as a tag only after the last slash; "host:5000/app" keeps its port, while
         // "host:5000/app:1.2" becomes "host:5000/app".
         var colon = image.LastIndexOf(':');

@@ -54,9 +54,10 @@ public class PrepareTests
         using var target = new TempDir();
         var catalog = new SnapshotCatalog();
 
-        // Stack (4) outranks work type + scope (3).
-        Assert.Equal(0, Prepare(target, catalog, "--role", "dev", "--work-type", "feature", "--scope", "api", "--stack", "dotnet"));
+        // Stack (4) outranks work type + scope (3); the path-scoped shard keeps its body's globs.
+        Assert.Equal(0, Prepare(target, catalog, "--role", "dev", "--work-type", "feature", "--scope", "api", "--stack", "dotnet", "--editors", "claude-code,cursor"));
         Assert.Contains("# Dotnet", target.Read("CLAUDE.md"));
+        Assert.Contains("globs: \"src/**/*.cs\"", target.Read(".cursor/rules/dotnet.mdc"));
         Assert.Equal(0, Prepare(target, catalog, "--role", "dev", "--work-type", "feature", "--scope", "api"));
         Assert.Contains("`review`", target.Read("CLAUDE.md"));
 

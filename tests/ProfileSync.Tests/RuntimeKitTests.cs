@@ -103,6 +103,9 @@ public class RuntimeKitTests
             Assert.Contains("pull " + Image, docker.Calls);
             Assert.Equal($"{Repo}@sha256:aaa", (string?)JsonNode.Parse(target.Read(".agent-runtime.json"))!["image"]);
             Assert.True(File.Exists(target.File(".agent-runtime/run-job.sh")));
+            // A tag beside the digest: the pin is still the repository's digest.
+            Assert.Equal(0, McpCommand.RunApi(sandbox with { RuntimeImage = Repo + ":latest@sha256:aaa" }, new TestConsole().Console, docker: docker.Run));
+            Assert.Equal($"{Repo}@sha256:aaa", (string?)JsonNode.Parse(target.Read(".agent-runtime.json"))!["image"]);
 
             var plain = new McpApiOptions("http://api", "TOK", ["claude-code"], target.Path, false);
             Assert.Equal(0, McpCommand.RunApi(plain, new TestConsole().Console, docker: docker.Run));

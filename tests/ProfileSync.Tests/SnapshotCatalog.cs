@@ -16,7 +16,7 @@ public sealed class SnapshotCatalog : HttpMessageHandler
             {"id":10,"groupId":1,"groupName":"core","sortOrder":2,"tier":"topic-based","description":"Stil","body":"# Style\nfrontier style\n","slug":"style","audience":"shared"},
             {"id":11,"groupId":1,"groupName":"core","sortOrder":2,"tier":"topic-based","description":"Stil","body":"# Style\nlocal style\n","slug":"style","audience":"local"},
             {"id":12,"groupId":1,"groupName":"core","sortOrder":1,"tier":"always-on","description":"","body":"# Basics\nProje: {{projectName}}\n{{skillMap}}\n\\{{x}}\n","slug":"basics","audience":"shared"},
-            {"id":13,"groupId":2,"groupName":"backend","sortOrder":1,"tier":"path-scoped","description":"Dotnet","body":"# Dotnet\n","slug":"dotnet","audience":"shared"}],
+            {"id":13,"groupId":2,"groupName":"backend","sortOrder":1,"tier":"path-scoped","description":"Dotnet","body":"<!-- @globs: src/**/*.cs -->\n# Dotnet\n","slug":"dotnet","audience":"shared"}],
           "skills": [
             {"name":"testing","description":"Test","body":"frontier testing\n","references":[{"skillName":"testing","path":"references/a.md","sortOrder":0,"body":"ref a\n"}],"audience":"shared"},
             {"name":"testing","description":"Test","body":"local testing\n","references":[],"audience":"local"},
