@@ -1,8 +1,4 @@
-using System.Collections.Concurrent;
-using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using Sha256HashAlgorithm = global::System.Security.Cryptography.SHA256;
 
 namespace PriroTec.ProfileSync.Catalog;
 
