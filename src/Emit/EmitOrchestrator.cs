@@ -62,14 +62,14 @@ public static class EmitOrchestrator
     {
         console.MarkupLine("[cyan]Claude Desktop hedefi:[/]");
 
-        var dayanakDir = Path.Combine(targetDir, DesktopDirName);
+        var desktopDir = Path.Combine(targetDir, DesktopDirName);
 
         // Previous delivery state is loaded before anything is written, so the report can compare
         // it with the new skill set.
-        var previouslyDelivered = DesktopSkillState.LoadPrevious(targetDir, dayanakDir);
+        var previouslyDelivered = DesktopSkillState.LoadPrevious(targetDir, desktopDir);
 
         /* Once prompt ve skill'ler yazilir, sonra durum raporlanip kaydedilir. */
-        DesktopPromptEmitter.Emit(roleName, dayanakDir, monolithic, skills, fileOutput, console);
+        DesktopPromptEmitter.Emit(roleName, desktopDir, monolithic, skills, fileOutput, console);
 
         // Reporting comes after the prompt and skills are written, so the saved state reflects
         // what was just delivered.

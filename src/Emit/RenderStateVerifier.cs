@@ -93,9 +93,9 @@ public static class RenderStateVerifier
 
         // This second pass reports files that are installed but no longer rendered; the loop above
         // only covers files that are rendered.
-        foreach (var installed_file in manifest.Files)
-            if (!desired.ContainsKey(installed_file.Path))
-                findings.Add(new VerifyFinding("content-stale", installed_file.Path + " (kaldirilmis — guncel render uretmiyor)"));
+        foreach (var installedFile in manifest.Files)
+            if (!desired.ContainsKey(installedFile.Path))
+                findings.Add(new VerifyFinding("content-stale", installedFile.Path + " (kaldirilmis — guncel render uretmiyor)"));
         return findings;
     }
 

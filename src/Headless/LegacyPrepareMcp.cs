@@ -107,13 +107,13 @@ public static class LegacyPrepareMcp
 
         if (editors.Any(e => e.Kind == EditorKind.ClaudeDesktop))
         {
-            var dJson = ClaudeDesktopMcpWriter.BuildApiServers(apiBase!, auth);
+            var desktopServers = ClaudeDesktopMcpWriter.BuildApiServers(apiBase!, auth);
             // The conductor URL is merged only into the Claude Desktop config, and the lane URL
             // only into the editor files.
             if (inputs.ConductorUrl is not null)
-                dJson = McpServersMerge.Union(
-                    dJson, ClaudeDesktopMcpWriter.BuildConductorServer(inputs.ConductorUrl, actorRole));
-            ClaudeDesktopMcpWriter.Write(dJson, fileOutput.DryRun, console, desktopConfigPath);
+                desktopServers = McpServersMerge.Union(
+                    desktopServers, ClaudeDesktopMcpWriter.BuildConductorServer(inputs.ConductorUrl, actorRole));
+            ClaudeDesktopMcpWriter.Write(desktopServers, fileOutput.DryRun, console, desktopConfigPath);
         }
     }
 

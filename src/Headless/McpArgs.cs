@@ -76,11 +76,11 @@ public static class McpArgs
         // The `!` on surface is sound: errors are empty here, so ParseSurface returned non-null.
         // The image root is set only for the sandbox surface without --conductor-sandbox, e.g.
         // "mcp,sandbox" with no flag → env AGENT_RUNTIME_IMAGE, else the built-in default.
-        var sandboxBaseUrl = surface!.Value.HasFlag(McpSurface.Sandbox) && !conductorSandbox
+        var runtimeImage = surface!.Value.HasFlag(McpSurface.Sandbox) && !conductorSandbox
             ? (PrepareArgs.Norm(env("AGENT_RUNTIME_IMAGE")) ?? "registry.example/prirotec-prod/prirotec-agent-runtime:latest")
             : null;
         return new McpParseResult<McpApiOptions>(
-            new McpApiOptions(apiBase!, agentPat!, editors, targetDir, flags.Contains("--dry-run"), surface.Value, sandboxBaseUrl, conductorSandbox),
+            new McpApiOptions(apiBase!, agentPat!, editors, targetDir, flags.Contains("--dry-run"), surface.Value, runtimeImage, conductorSandbox),
             errors);
     }
 

@@ -126,7 +126,7 @@ public static class McpCommand
 		var auth = new CatalogAuth(CatalogAuthMethod.Pat, opt.AgentPat);
 		var stats = new SyncStats();
 		var output = new FileOutputService(stats, opt.DryRun, console);
-		bool npmActive = opt.Surface.HasFlag(McpSurface.Mcp);
+		bool mcpSurfaceActive = opt.Surface.HasFlag(McpSurface.Mcp);
 		bool sandboxAllowed = opt.Surface.HasFlag(McpSurface.Sandbox) && !opt.ConductorSandbox;
 		bool mcpActive = !opt.ConductorSandbox;
 		try
@@ -143,7 +143,7 @@ public static class McpCommand
 			// With the MCP surface off, each editor gets an empty server set and the API server
 			// names are passed as names to drop, so earlier entries are removed rather than left
 			// holding an old token.
-			var plan = npmActive
+			var plan = mcpSurfaceActive
 				? McpEmitter.Plan(selected, opt.TargetDir,
 					e => McpConfigGenerator.BuildApiServers(opt.ApiBase, auth, e.Name), null)
 				: McpEmitter.Plan(selected, opt.TargetDir,
@@ -186,7 +186,7 @@ public static class McpCommand
 					// When sandbox is the only active surface its failure ends the run with 1
 					// before any MCP file is written. When MCP is also active the error is kept
 					// and reported as a warning after the writes.
-					if (!npmActive)
+					if (!mcpSurfaceActive)
 					{
 						Console.Error.WriteLine("HATA (sandbox): " + ex.Message);
 						return 1;
@@ -213,7 +213,7 @@ public static class McpCommand
 			// The && keeps Remove from running when sandbox is allowed; then kitRemoved stays
 			// false.
 			bool kitRemoved = !sandboxAllowed && RuntimeKitWriter.Remove(opt.TargetDir, output);
-			if (npmActive)
+			if (mcpSurfaceActive)
 			{
 				// Claude Desktop has its own config outside the target directory, so it is written
 				// separately and only when the MCP surface is active.
@@ -244,7 +244,7 @@ public static class McpCommand
 			}
 			else if (!sandboxAllowed && (kitRemoved || pinOwned))
 				console.MarkupLine("[cyan]sandbox kumede yok:[/] .agent-runtime/ kiti ve .agent-runtime.json pin'i kaldirildi.");
-			console.MarkupLine(npmActive
+			console.MarkupLine(mcpSurfaceActive
 				? "[cyan]mcp:[/] " + string.Join(", ", McpConfigGenerator.ApiServerNames) + " MCP dosyalarina yazildi."
 				: "[cyan]mcp kumede yok:[/] MCP dosyalarina " + string.Join(", ", McpConfigGenerator.ApiServerNames)
 					+ " yazilmaz (varsa kaldirilir).");

@@ -7,8 +7,8 @@ internal sealed class PublishPlanBuilder(AgentConfigSource source, PublishOption
 {
     public PublishPlan Build()
     {
-        (JsonObject manifest, IReadOnlyList<string> chain) = source.LoadManifest();
-        log.WriteLine($"Manifest: {source.ManifestDir} [{string.Join(", ", chain)}]");
+        (JsonObject manifest, IReadOnlyList<string> files) = source.LoadManifest();
+        log.WriteLine($"Manifest: {source.ManifestDir} [{string.Join(", ", files)}]");
 
         // A missing or non-array instructionGroups stops the build before any shard is read; a
         // missing agentRoles only yields an empty role list.
