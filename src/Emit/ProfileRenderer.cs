@@ -40,9 +40,8 @@ public static class ProfileRenderer
                     InstructionMdcMetadata.ParseTier(shard.Tier) ?? InstructionTier.TopicBased,
                     InstructionMdcMetadata.TrimDescription(shard.Description ?? string.Empty),
                     parsed.GlobsCsv);
-                var resolved = fromShard;
 
-                files[baseName + ".mdc"] = MdcFrontmatterBuilder.Wrap(resolved, bodyOnly);
+                files[baseName + ".mdc"] = MdcFrontmatterBuilder.Wrap(fromShard, bodyOnly);
             }
         }
 

@@ -45,7 +45,6 @@ public static class RenderStateVerifier
 
         var editorByName = EditorConfig.Defaults()
             .ToDictionary(e => e.Name, StringComparer.OrdinalIgnoreCase);
-        var isAllOff = !manifest.HasProfile;
         // Editor names with no default config are silently dropped, so their folders are never
         // scanned for orphans.
         var candidates = StalePruner.CollectManagedDirs(
@@ -64,7 +63,7 @@ public static class RenderStateVerifier
 
         // Aktif profilde manifest'te olmayan editorlerin bos olmayan yonetilen klasorleri
         // bu profil tarafindan yonetilmiyor demektir — uyari olarak raporlanir.
-        if (isAllOff == false)
+        if (manifest.HasProfile)
             foreach (var editor in EditorConfig.Defaults())
                 if (!manifest.Editors.Contains(editor.Name, StringComparer.OrdinalIgnoreCase))
                     foreach (var dir in StalePruner.CollectManagedDirs(new[] { editor }, targetDir))

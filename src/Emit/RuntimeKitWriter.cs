@@ -83,7 +83,7 @@ public static class RuntimeKitWriter
                 ImageId: imageId,
                 OverriddenAt: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
                 Files: kitFiles.Select(f => new ManifestFile(
-                    ".agent-runtime/" + f,
+                    DirName + "/" + f,
                     FileOutputService.HashBytes(File.ReadAllBytes(Path.Combine(staging, f))),
                     CanTouchExecBit: true,
                     IsBinary: true)).ToList());

@@ -77,7 +77,7 @@ public static class McpArgs
         // The image root is set only for the sandbox surface without --conductor-sandbox, e.g.
         // "mcp,sandbox" with no flag → env AGENT_RUNTIME_IMAGE, else the built-in default.
         var runtimeImage = surface!.Value.HasFlag(McpSurface.Sandbox) && !conductorSandbox
-            ? (PrepareArgs.Norm(env("AGENT_RUNTIME_IMAGE")) ?? "registry.example/prirotec-prod/prirotec-agent-runtime:latest")
+            ? (PrepareArgs.Norm(env(RuntimeKitWriter.ImageEnv)) ?? McpCommand.DefaultRuntimeImage)
             : null;
         return new McpParseResult<McpApiOptions>(
             new McpApiOptions(apiBase!, agentPat!, editors, targetDir, flags.Contains("--dry-run"), surface.Value, runtimeImage, conductorSandbox),

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using PriroTec.ProfileSync.Catalog;
 using PriroTec.ProfileSync.Emit;
 using Spectre.Console;
-using AnsiConsole = Spectre.Console.AnsiConsole;
 
 namespace PriroTec.ProfileSync.Headless;
 
@@ -16,10 +15,7 @@ public static class McpCommand
 {
 	private sealed record SandboxResult(RuntimeImageAcquirer.Result Acquired, RuntimeKitWriter.Outcome Kit);
 
-	private const string ConductorKindsHint =
-		"coordinator (koordinator kipi: 'conductor' girisi; rol koordinator PAT'inden (--coordinator-pat / env PROFILE_SYNC_COORDINATOR_PAT), PAT yoksa --actor-role <slug>) | lane (serit kipi: 'conductor-lane' girisi; PAT --lane-pat / env PROFILE_SYNC_LANE_PAT, istege bagli)";
-
-	private const string DefaultRuntimeImage = "registry.example/prirotec-prod/prirotec-agent-runtime:latest";
+	internal const string DefaultRuntimeImage = "registry.example/prirotec-prod/prirotec-agent-runtime:latest";
 
 	public static int Run(string[] args)
 	{
@@ -97,8 +93,8 @@ public static class McpCommand
 				return 0;
 			default:
 				Console.Error.WriteLine(mode is null
-					? "HATA (kullanim): mcp conductor kip alt komutu eksik: " + ConductorKindsHint + "."
-					: $"HATA (kullanim): mcp conductor bilinmeyen kip: {args[0]} ({ConductorKindsHint}).");
+					? "HATA (kullanim): mcp conductor kip alt komutu eksik: " + McpArgs.ConductorSubcommandChoice + "."
+					: $"HATA (kullanim): mcp conductor bilinmeyen kip: {args[0]} ({McpArgs.ConductorSubcommandChoice}).");
 				McpUsage.Conductor();
 				return 3;
 		}

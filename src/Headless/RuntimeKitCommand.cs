@@ -65,7 +65,7 @@ public static class RuntimeKitCommand
         // Precedence is --image, then AGENT_RUNTIME_IMAGE, then the :latest default; the
         // environment step follows the same order run-job uses.
         var image = PrepareArgs.Norm(values.GetValueOrDefault("--image"))
-                    ?? PrepareArgs.Norm(env("AGENT_RUNTIME_IMAGE"))
+                    ?? PrepareArgs.Norm(env(RuntimeKitWriter.ImageEnv))
                     ?? "registry.example/ai-prod/prirotec-agent-runtime:latest";
         return new McpParseResult<RuntimeKitOptions>(
             new RuntimeKitOptions(target, image, flags.Contains("--dry-run")), errs);
@@ -124,13 +124,13 @@ public static class RuntimeKitCommand
         Console.WriteLine("                        registry.example/ai-prod/prirotec-agent-runtime:latest");
         Console.WriteLine("  --dry-run             on kosullari ve imajdan kopyayi dener, hedefe yazmaz");
         Console.WriteLine();
-        Console.WriteLine($"Kaynak imajdaki /agent-runtime/consumer/ (docker create + docker cp). Imaj CEKILMEZ: once docker pull <imaj>.");
+        Console.WriteLine("Kaynak imajdaki /agent-runtime/consumer/ (docker create + docker cp). Imaj CEKILMEZ: once docker pull <imaj>.");
         Console.WriteLine("docker yoksa, daemon kapaliysa, imaj yerelde yoksa ya da kiti tasimiyorsa HICBIR dosya yazilmaz (exit 1).");
-        Console.WriteLine($"Kit klasoru tumuyle kite aittir: her kosu onu degistirir, onceki kitten kalan dosya kalkar.");
+        Console.WriteLine("Kit klasoru tumuyle kite aittir: her kosu onu degistirir, onceki kitten kalan dosya kalkar.");
         Console.WriteLine("Hedef git agaciysa .agent-runtime/ ignore edilmis olmali; degilse yazilmaz ve eklenecek satir");
         Console.WriteLine("  basilir. .gitignore'a dokunulmaz.");
         Console.WriteLine($"Kit {RenderState.RelativePath} manifest'ine girer; profile-sync verify kiti de kiyaslar.");
-        Console.WriteLine($"Pin YOK: .agent-runtime.json'a dokunulmaz; run-job imaji AGENT_RUNTIME_IMAGE > pin > :latest");
+        Console.WriteLine("Pin YOK: .agent-runtime.json'a dokunulmaz; run-job imaji AGENT_RUNTIME_IMAGE > pin > :latest");
         Console.WriteLine("  sirasiyla secer ve bu kitin kaynak imaji o olmayabilir.");
         Console.WriteLine("Kosum: bash .agent-runtime/run-job.sh <is-klasoru> (Windows/NTFS'te de bu bicim;");
         Console.WriteLine("  Linux/macOS/WSL hedefinde *.sh dosyalarina calistirma biti verilir).");

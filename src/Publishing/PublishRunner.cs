@@ -218,7 +218,7 @@ public sealed class PublishRunner(
                 ["description"] = s.Description,
                 ["body"] = s.Body,
                 ["references"] = new JsonArray(s.References
-                    .Select((r, i) => (JsonNode)new JsonObject { ["path"] = r.Item1, ["sortOrder"] = i, ["body"] = r.Item2 })
+                    .Select((r, i) => (JsonNode)new JsonObject { ["path"] = r.Path, ["sortOrder"] = i, ["body"] = r.Content })
                     .ToArray()),
                 ["audience"] = v.Audience,
             };
@@ -407,7 +407,7 @@ public sealed class PublishRunner(
             writes++;
             return result;
         }
-        catch (PriroTec.ProfileSync.Catalog.CatalogApiException e) when (e.StatusCode is 401 or 403)
+        catch (CatalogApiException e) when (e.StatusCode is 401 or 403)
         {
             throw new PublishScopeException("yazma yetkisi yok", e.Message, e.StatusCode, writes);
         }
