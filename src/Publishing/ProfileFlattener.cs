@@ -3,8 +3,8 @@ using System.Text.Json.Nodes;
 namespace PriroTec.ProfileSync.Publishing;
 
 /// <summary>
-/// profileTree → duz tuple satirlari (ASAMA_premium_mcp_install.md §"ProfileFlattener", Track B).
-/// Scope XOR Stack ASLA ikisi birden degil; sadece ikisi de null anlamli (§Cekirdek invaryant).
+/// profileTree → duz tuple satirlari.
+/// Scope XOR Stack ASLA ikisi birden degil; sadece ikisi de null anlamli.
 /// Düğüm anahtarlari: stack, workType, scope, addInstructionGroups, addSkills, children.
 /// </summary>
 public static class ProfileFlattener

@@ -21,8 +21,8 @@ public sealed record PublishParseResult(PublishOptions? Options, IReadOnlyList<s
 }
 
 /// <summary>
-/// `publish-profiles` flag parser'i (saf, supheli; ASAMA_publish_profiles.md §"CLI davranisi").
-/// Bilinmeyen flag/deger → hata + 64; serializer bagimliligi YOK.
+/// `publish` flag parser'i (saf).
+/// Bilinmeyen flag/deger → hata + exit 3; serializer bagimliligi YOK.
 /// </summary>
 public static class PublishArgs
 {

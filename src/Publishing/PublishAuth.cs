@@ -3,7 +3,7 @@ using PriroTec.ProfileSync.Headless;
 namespace PriroTec.ProfileSync.Publishing;
 
 /// <summary>
-/// Publish kimlik mantigi: SADECE env (PPI P5-G dersi: kimlik ic dosyadan
+/// Publish kimlik mantigi: SADECE env (kimlik ic dosyadan
 /// gelmez). PROFILE_SYNC_API_BASE veya --api-base + PROFILE_SYNC_PUBLISH_PAT
 /// zorunlu; PROFILE_SYNC_PAT (okuma) yazma icin kullanilmaz. Api base yoksa
 /// dry-run offline kabul edilir (ag calistirmaz).

@@ -5,7 +5,7 @@ using PriroTec.ProfileSync.Catalog;
 namespace PriroTec.ProfileSync.Publishing;
 
 /// <summary>
-/// P6: <c>profile-sync publish</c> — agent-config/ dosya agacini catalog'a
+/// <c>profile-sync publish</c> — agent-config/ dosya agacini catalog'a
 /// yayinlar. Kimlik yalniz env (PROFILE_SYNC_API_BASE + YAZMA PAT'i SADECE
 /// PROFILE_SYNC_PUBLISH_PAT, *:catalog:write). PROFILE_SYNC_PAT okuma
 /// PAT'idir; publish onu YAZMA icin kullanmaz (bayrakla da verilmez).
