@@ -74,7 +74,7 @@ public static class McpArgs
         }
 
         // The `!` on surface is sound: errors are empty here, so ParseSurface returned non-null.
-        // The image root is set only for the sandbox surface without --conductor-sandbox, e.g.
+        // The image is set only for the sandbox surface without --conductor-sandbox, e.g.
         // "mcp,sandbox" with no flag → env AGENT_RUNTIME_IMAGE, else the built-in default.
         var runtimeImage = surface!.Value.HasFlag(McpSurface.Sandbox) && !conductorSandbox
             ? (PrepareArgs.Norm(env(RuntimeKitWriter.ImageEnv)) ?? McpCommand.DefaultRuntimeImage)
